@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace AudioUploader
+{
+    public class Button : Xamarin.Forms.Button
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace AudioUploader
+{
+    /// <summary>
+    /// Declares killApp for closing the app.
+    /// </summary>
+    public interface IClose
+    {
+        void killApp();
+    }
+}

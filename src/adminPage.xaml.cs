@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Firebase.Database;
+using Firebase.Database.Query;
+using Firebase.Storage;
+using Newtonsoft.Json;
+using Plugin.FilePicker;
+using Plugin.FilePicker.Abstractions;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace AudioUploader
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class adminPage : ContentPage
+    {
+        public static bool isAdmin;
+        public adminPage()
+        {
+            InitializeComponent();
+        }
+
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = true;
+                act1.IsRunning = true;
+
+
+            });
+            var d = await GetAudios();
+            gridView2.ItemsSource = d;
+            gridView3.ItemsSource = d;
+
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = false;
+                act1.IsRunning = false;
+
+
+            });
+
+        }
+        int id = 0;
+
+        public async Task DeletePerson(string Id)
+        {
+            var firebase = new FirebaseClient("https://audio-records.example/");
+            var toDeletePerson = (await firebase
+              .Child("Audios")
+              .OnceAsync<audios>()).Where(a => a.Object.audioLink == Id).FirstOrDefault();
+            await firebase.Child("Audios").Child(toDeletePerson.Key).DeleteAsync();
+        }
+        public async Task<List<audios>> GetAudios()
+        {
+            var firebase = new FirebaseClient("https://audio-records.example/");
+            var Audios = (await firebase
+              .Child("Audios")
+              .OnceAsync<audios>()).Select(item => new audios
+              {
+                  audioLink = item.Object.audioLink,
+                  audioName = item.Object.audioName,
+                  uploadedby = item.Object.uploadedby
+              }).ToList();
+            return Audios;
+        }
+        private async void OnTapGestureRecognizerTapped(object sender, EventArgs e)
+        {
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = true;
+                act1.IsRunning = true;
+            });
+
+            var l = ((((sender as Label).Parent as Grid).Children[1]) as Label).BindingContext as audios;
+
+            await DeletePerson(l.audioLink);
+
+            var d = await GetAudios();
+            gridView2.ItemsSource = d;
+            gridView3.ItemsSource = d;
+
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = false;
+                act1.IsRunning = false;
+            });
+        }
+
+        private void GridView2_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        {
+            audios obj = e.SelectedItem as audios;
+            Navigation.PushModalAsync(new playerPage(obj.audioLink, obj.audioName));
+        }
+        public async Task<string> StoreImages(Stream imageStream, string fileName)
+        {
+            string imgurl = "";
+            try
+            {
+                await new FirebaseStorage("audio-files.example")
+                    .Child(fileName)
+                    .PutAsync(imageStream);
+            }
+            catch (Exception)
+            {
+            }
+
+            return imgurl;
+        }
+        private async void Btn1_Clicked(object sender, EventArgs e)
+        {
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = true;
+                act1.IsRunning = true;
+            });
+            FileData fileData = await CrossFilePicker.Current.PickFile();
+            if (fileData == null)
+            {
+                Device.BeginInvokeOnMainThread(() => {
+                    act1.IsVisible = false;
+                    act1.IsRunning = false;
+                });
+                return; // user canceled file picking
+            }
+
+            var x = fileData.FilePath.Split('.');
+            string fileName = fileData.FileName + "." + x.Last();
+
+            await StoreImages(fileData.GetStream(), fileName);
+            var link = await new FirebaseStorage("audio-files.example")
+                .Child(fileName)
+                .GetDownloadUrlAsync();
+            var firebase = new FirebaseClient("https://audio-records.example/");
+            var item = JsonConvert.SerializeObject(new audios() { audioName = fileData.FileName, uploadedby = "Users", audioLink = link });
+            await firebase
+              .Child("Audios")
+              .PostAsync(item);
+
+            var d = await GetAudios();
+            gridView2.ItemsSource = d;
+            gridView3.ItemsSource = d;
+            await DisplayAlert("Done", "Uploaded the audio", "Ok");
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = false;
+                act1.IsRunning = false;
+            });
+
+
+        }
+
+        public async Task<List<admin>> GetAdmin()
+        {
+            var firebase = new FirebaseClient("https://audio-records.example/");
+            var Audios = (await firebase
+              .Child("ADMINUPLOADER")
+              .OnceAsync<admin>()).Select(item => new admin
+              {
+                  mailId = item.Object.mailId,
+                  password = item.Object.password
+              }).Where(item => item.mailId == ent1.Text && item.password == Password.Text).ToList();
+            return Audios;
+        }
+
+        private void OnTapGestureRecognizerTappedA(object sender, EventArgs e)
+        {
+            popupLoginView.IsVisible = true;
+        }
+
+        private void Button_Clickede(object sender, EventArgs e)
+        {
+            popupLoginView.IsVisible = false;
+        }
+
+        private async void Button_Clicked(object sender, EventArgs e)
+        {
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = true;
+                act1.IsRunning = true;
+            });
+            if (string.IsNullOrEmpty(ent1.Text) || string.IsNullOrEmpty(Password.Text))
+            {
+                await DisplayAlert("", "Please enter all of the fields", "Ok");
+            }
+            else
+            {
+                var a = await GetAdmin();
+                if (a.Count() > 0)
+                {
+                    if (a[0].mailId == ent1.Text && a[0].password == Password.Text)
+                    {
+                        isAdmin = true;
+                        gridView2.IsVisible = false;
+                        gridView3.IsVisible = true;
+                        popupLoginView.IsVisible = false;
+                    }
+                    else
+                    {
+                        await DisplayAlert("", "User id and Password doesnot match", "Ok");
+                    }
+                }
+                else
+                {
+                    await DisplayAlert("Alert", "No admin exists with this id,please create one or no internet connectivity", "Ok");
+                }
+            }
+            Device.BeginInvokeOnMainThread(() => {
+                act1.IsVisible = false;
+                act1.IsRunning = false;
+            });
+        }
+
+        private void GridView3_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        {
+            audios obj = e.SelectedItem as audios;
+            Navigation.PushModalAsync(new playerPage(obj.audioLink, obj.audioName));
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using Plugin.FilePicker;
+using System;
+using Firebase.Database.Query;
+using Firebase.Database;
+using Newtonsoft.Json;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace AudioUploader
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class signUpPage : ContentPage
+    {
+        public signUpPage()
+        {
+            InitializeComponent();
+        }
+
+        //Is Email
+        public bool isValidEmail()
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(mailId1.Text, @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        }
+        private async void Btn1_Clicked(object sender, EventArgs e)
+        {
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                act1.IsVisible = true;
+                act1.IsRunning = true;
+            });
+            if (string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(mailId1.Text) || string.IsNullOrEmpty(mailId2.Text) || string.IsNullOrEmpty(mailId3.Text) || string.IsNullOrEmpty(mailId4.Text) )
+            {
+                await DisplayAlert("Alert", "Please enter all of the fields", "OK");
+            }
+            else if (!isValidEmail())
+            {
+                await DisplayAlert("Alert", "Please enter a valid email ID", "OK");
+            }
+            else
+            {
+                try
+                {
+                    var toLongRunningTaskAsync = new FirebaseClient("https://sample-database.example/").Child("USERS");
+                    var dataToPost = JsonConvert.SerializeObject(new users()
+                    {
+                        name = mailId.Text,
+                        mailId = mailId1.Text,
+                        password = mailId2.Text,
+                        phone = mailId3.Text,
+                        address = mailId4.Text,
+
+                    });
+                    await toLongRunningTaskAsync
+                   .PostAsync(dataToPost);
+
+                    await DisplayAlert("Success", "Done,please login with your mail id and password ", "Ok");
+                    await Navigation.PopModalAsync();
+                }
+                catch(Exception ex)
+                {
+                    await DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
+                }
+
+            }
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                act1.IsVisible = false;
+                act1.IsRunning = false;
+        });
+        }
+
+    }
+}

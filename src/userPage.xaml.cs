@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Plugin.FilePicker;
+using System.IO;
+using Firebase.Database;
+using Newtonsoft.Json;
+using Firebase.Storage;
+using System.Threading.Tasks;
+using Firebase.Database.Query;
+using Plugin.FilePicker.Abstractions;
+
+namespace AudioUploader
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class userPage : ContentPage
+    {
+        /// <summary>
+        /// Holds the uploader name written into each new database record; only the name constructor
+        /// argument is kept.
+        /// </summary>
+        string uupby = "";
+        public userPage(string id, string name, string phone)
+        {
+            InitializeComponent();
+            uupby = name;
+            
+        }
+
+        /// <summary>
+        /// async void override, so an exception from GetAudios escapes unhandled and the indicator
+        /// stays visible.
+        /// </summary>
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                this.act1.IsVisible = true;
+                this.act1.IsRunning = true;
+            });
+            var contents = await GetAudios();
+            gridView2.ItemsSource = contents;
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                this.act1.IsVisible = false;
+                this.act1.IsRunning = false;
+            });
+        }
+
+        /// <summary>
+        /// Always returns an empty string and swallows upload failures; callers fetch the download
+        /// link separately.
+        /// </summary>
+        public async Task<string> StoreImages(Stream imageStream, string fileName)
+        {
+            string imgurl = "";
+            try
+            {
+                await new FirebaseStorage("storage-bucket.example").Child(fileName).PutAsync(imageStream);
+            }
+            catch (Exception)
+            {
+                 
+            }
+            return imgurl;
+        }
+
+        async void Btn1_Clicked(object sender, EventArgs e)
+        {
+           
+            try
+            {
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    this.act1.IsVisible = true;
+                    this.act1.IsRunning = true;
+                });
+                var fileData = await CrossFilePicker.Current.PickFile();
+                if (fileData == null)
+                {
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        this.act1.IsVisible = false;
+                        this.act1.IsRunning = false;
+                    });
+                    return; // user canceled file picking
+                }
+                // The extension is the text after the last dot of the path; with no dot the whole
+                // path becomes the "extension".
+                var type = fileData.FilePath.Split('.');
+                // The object key is the picked file name plus its extension, so a second upload
+                // with the same name uses the same key.
+                var fileName = fileData.FileName+"."+ type.Last();
+                await StoreImages(fileData.GetStream(), fileName);
+                // Runs even when the upload failed, since StoreImages hides errors; a missing
+                // object then throws into the catch below.
+                var imgurl = await new FirebaseStorage("storage-bucket.example").Child(fileName).GetDownloadUrlAsync();
+
+                await new FirebaseClient("https://realtime-db.example/").Child("Audios").PostAsync(JsonConvert.SerializeObject(new audios
+                {
+
+                    audioName = fileData.FileName,
+                    uploadedby = uupby,
+                    audioLink = imgurl
+                }), true);
+                // Reloads the whole list from the database so the new record appears.
+                var contents = await GetAudios();
+                gridView2.ItemsSource = contents;
+                await this.DisplayAlert("Done", "Uploaded the audio", "Ok");
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    this.act1.IsVisible = false;
+                    this.act1.IsRunning = false;
+                });
+            }
+            catch (Exception ex1)
+            {
+                // Any failure in picking, uploading or saving ends here and only hides the
+                // indicator; the user sees no alert.
+                System.Console.WriteLine("Exception choosing file: " + ex1.ToString());
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    this.act1.IsVisible = false;
+                    this.act1.IsRunning = false;
+                });
+            }
+        }
+
+        public async Task<List<audios>> GetAudios()
+        {
+            // Downloads every record under "Audios" in one read, with no paging.
+            var contents1 = (await new FirebaseClient("https://realtime-db.example/").Child("Audios")
+            .OnceAsync<audios>());
+
+            var contents = contents1.Select(item => new audios
+            {
+                audioLink = item.Object.audioLink,
+                audioName = item.Object.audioName,
+                uploadedby= item.Object.uploadedby
+
+            }).ToList();
+            return contents;
+          
+           
+        }
+
+        private void GridView2_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        {
+            var h = e.SelectedItem as audios;
+            // SelectedItem is null when the selection is cleared, which would throw here.
+            Navigation.PushModalAsync(new playerPage(h.audioLink, h.audioName));
+        }
+    }
+}
