@@ -1,11 +1,11 @@
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using AudioUploader.Interface;
 using System.Net.Sockets;
 using MediaManager;
 using MediaManager.Playback;
 using Color = Xamarin.Forms.Color;
+using PositionChangedEventArgs = MediaManager.Playback.PositionChangedEventArgs;
 using System.Net.NetworkInformation;
 using System.Net.Http;
 

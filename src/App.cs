@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace AudioUploader
+{
+    public class App : Application
+    {
+        public App()
+        {
+            MainPage = new MainPage();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace AudioUploader
+{
+    public class admin
+    {
+        public string mailId { get; set; }
+        public string password { get; set; }
+    }
+}
