@@ -22,7 +22,7 @@ namespace AudioUploader
 
         public async void createAdmin()
         {
-            var firebase = new FirebaseClient("https://your-project-id.firebaseio.com/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
 
             Random r = new Random();
             int randomElementValue = r.Next(1000, 500000);
@@ -62,7 +62,7 @@ namespace AudioUploader
 
         public async Task<List<admin>> GetAdmin()
         {
-            var firebase = new FirebaseClient("https://your-project-id.firebaseio.com/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
 
             var get = (from f in await firebase.Child("ADMINUPLOADER").OnceAsync<admin>()
 
@@ -76,7 +76,7 @@ namespace AudioUploader
 
         public async Task<List<users>> GetUser()
         {
-            var firebase = new FirebaseClient("https://your-project-id.firebaseio.com/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
 
             var get = (from f in await firebase.Child("USERS").OnceAsync<users>()
 

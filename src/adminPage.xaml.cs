@@ -48,7 +48,7 @@ namespace AudioUploader
 
         public async Task DeletePerson(string Id)
         {
-            var firebase = new FirebaseClient("https://audio-records.example/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
             var toDeletePerson = (await firebase
               .Child("Audios")
               .OnceAsync<audios>()).Where(a => a.Object.audioLink == Id).FirstOrDefault();
@@ -56,7 +56,7 @@ namespace AudioUploader
         }
         public async Task<List<audios>> GetAudios()
         {
-            var firebase = new FirebaseClient("https://audio-records.example/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
             var Audios = (await firebase
               .Child("Audios")
               .OnceAsync<audios>()).Select(item => new audios
@@ -98,7 +98,7 @@ namespace AudioUploader
             string imgurl = "";
             try
             {
-                await new FirebaseStorage("audio-files.example")
+                await new FirebaseStorage(App.StorageBucket)
                     .Child(fileName)
                     .PutAsync(imageStream);
             }
@@ -128,10 +128,10 @@ namespace AudioUploader
             string fileName = fileData.FileName + "." + x.Last();
 
             await StoreImages(fileData.GetStream(), fileName);
-            var link = await new FirebaseStorage("audio-files.example")
+            var link = await new FirebaseStorage(App.StorageBucket)
                 .Child(fileName)
                 .GetDownloadUrlAsync();
-            var firebase = new FirebaseClient("https://audio-records.example/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
             var item = JsonConvert.SerializeObject(new audios() { audioName = fileData.FileName, uploadedby = "Users", audioLink = link });
             await firebase
               .Child("Audios")
@@ -151,7 +151,7 @@ namespace AudioUploader
 
         public async Task<List<admin>> GetAdmin()
         {
-            var firebase = new FirebaseClient("https://audio-records.example/");
+            var firebase = new FirebaseClient(App.DatabaseUrl);
             var Audios = (await firebase
               .Child("ADMINUPLOADER")
               .OnceAsync<admin>()).Select(item => new admin

@@ -40,7 +40,7 @@ namespace AudioUploader
             {
                 try
                 {
-                    var toLongRunningTaskAsync = new FirebaseClient("https://sample-database.example/").Child("USERS");
+                    var toLongRunningTaskAsync = new FirebaseClient(App.DatabaseUrl).Child("USERS");
                     var dataToPost = JsonConvert.SerializeObject(new users()
                     {
                         name = mailId.Text,

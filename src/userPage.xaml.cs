@@ -59,7 +59,7 @@ namespace AudioUploader
             string imgurl = "";
             try
             {
-                await new FirebaseStorage("storage-bucket.example").Child(fileName).PutAsync(imageStream);
+                await new FirebaseStorage(App.StorageBucket).Child(fileName).PutAsync(imageStream);
             }
             catch (Exception)
             {
@@ -97,9 +97,9 @@ namespace AudioUploader
                 await StoreImages(fileData.GetStream(), fileName);
                 // Runs even when the upload failed, since StoreImages hides errors; a missing
                 // object then throws into the catch below.
-                var imgurl = await new FirebaseStorage("storage-bucket.example").Child(fileName).GetDownloadUrlAsync();
+                var imgurl = await new FirebaseStorage(App.StorageBucket).Child(fileName).GetDownloadUrlAsync();
 
-                await new FirebaseClient("https://realtime-db.example/").Child("Audios").PostAsync(JsonConvert.SerializeObject(new audios
+                await new FirebaseClient(App.DatabaseUrl).Child("Audios").PostAsync(JsonConvert.SerializeObject(new audios
                 {
 
                     audioName = fileData.FileName,
@@ -132,7 +132,7 @@ namespace AudioUploader
         public async Task<List<audios>> GetAudios()
         {
             // Downloads every record under "Audios" in one read, with no paging.
-            var contents1 = (await new FirebaseClient("https://realtime-db.example/").Child("Audios")
+            var contents1 = (await new FirebaseClient(App.DatabaseUrl).Child("Audios")
             .OnceAsync<audios>());
 
             var contents = contents1.Select(item => new audios
