@@ -83,8 +83,6 @@ namespace AudioUploader
                 // Handlers are added on each page construction and never removed.
                 CrossMediaManager.Current.PositionChanged += Current_PositionChanged; ;
                 CrossMediaManager.Current.StateChanged += Current_stateChanged;
-                // Read right after Play, so the duration may not be known yet.
-                Duration.Text = CrossMediaManager.Current.Duration.TotalSeconds.ToString() + "seconds";
             }
 
             catch (Exception)
@@ -99,9 +97,10 @@ namespace AudioUploader
 
             try
             {
-                // Maximum is reset on every tick because the duration can become known only after
-                // playback starts.
+                // Maximum and the Duration label are set on every tick because the duration can become
+                // known only after playback starts.
                 ProgressBar.Maximum = Convert.ToInt32(CrossMediaManager.Current.Duration.TotalSeconds);
+                Duration.Text = CrossMediaManager.Current.Duration.TotalSeconds.ToString() + "seconds";
 
                 ProgressBar.Minimum = 0;
                 if (!istouchDown)
