@@ -86,7 +86,8 @@ namespace FormsHost
                 case "type": Find<Entry>(args[0]).Text = value; break;
                 case "choose":
                     var picker = Find<Picker>(args[0]);
-                    picker.SelectedIndex = picker.Items.IndexOf(value) < 0 ? throw new ArgumentException("no such item: " + value) : picker.Items.IndexOf(value);
+                    var index = picker.Items.IndexOf(value);
+                    picker.SelectedIndex = index >= 0 ? index : throw new ArgumentException("no such item: " + value);
                     break;
                 case "click": ((IButtonController)Find<Button>(rest)).SendClicked(); break;
                 case "tap":
