@@ -100,7 +100,8 @@ namespace FormsHost
                     break;
                 case "select":
                     var listView = Find<ListView>(args[0]);
-                    listView.NotifyRowTapped(Number(value) - 1, Cell(listView, Number(value)));
+                    var selected = Number(value);
+                    listView.NotifyRowTapped(selected - 1, Cell(listView, selected));
                     break;
                 case "slide":
                     var slider = Find<Slider>(args[0]);
