@@ -32,8 +32,15 @@ namespace AudioUploader
                 password = "CHANGE_ME"
             };
             var json = JsonConvert.SerializeObject(item);
-            await firebase.Child("ADMINUPLOADER").PostAsync(json, true);
-            await DisplayAlert("Done", "Match added", "Ok");
+            try
+            {
+                await firebase.Child("ADMINUPLOADER").PostAsync(json, true);
+                await DisplayAlert("Done", "Match added", "Ok");
+            }
+            catch (Exception)
+            {
+                await DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
+            }
         }
 
 
@@ -87,7 +94,7 @@ namespace AudioUploader
                            address =f.Object.address,
                            name = f.Object.name,
                            phone = f.Object.phone
-                       }).Where(y => y.mailId == mailId.Text && y.password == mailId1.Text).ToList();
+                       }).Where(y => y.mailId == mailId.Text && PasswordHash.Matches(y.password, mailId1.Text)).ToList();
             return get;
         }
 
@@ -107,7 +114,15 @@ namespace AudioUploader
                 }
                 else
                 {
-                    List<admin> items = await GetAdmin();
+                    List<admin> items = new List<admin>();
+                    try
+                    {
+                        items = await GetAdmin();
+                    }
+                    catch (Exception)
+                    {
+                        // No internet connectivity: no admin is found, and the alert below says so.
+                    }
 
                     if (items.Count() > 0)
                     {
@@ -134,11 +149,19 @@ namespace AudioUploader
                 }
                 else
                 {
-                    List<users> items = await GetUser();
+                    List<users> items = new List<users>();
+                    try
+                    {
+                        items = await GetUser();
+                    }
+                    catch (Exception)
+                    {
+                        // No internet connectivity: no user is found, and the alert below says so.
+                    }
 
                     if (items.Count() > 0)
                     {
-                        if (items[0].mailId == mailId.Text && items[0].password == mailId1.Text)
+                        if (items[0].mailId == mailId.Text && PasswordHash.Matches(items[0].password, mailId1.Text))
                         {
                             await Navigation.PushModalAsync(new userPage(items[0].mailId,items[0].name,items[0].phone));
                         }

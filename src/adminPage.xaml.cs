@@ -32,9 +32,16 @@ namespace AudioUploader
 
 
             });
-            var d = await GetAudios();
-            gridView2.ItemsSource = d;
-            gridView3.ItemsSource = d;
+            try
+            {
+                var d = await GetAudios();
+                gridView2.ItemsSource = d;
+                gridView3.ItemsSource = d;
+            }
+            catch (Exception)
+            {
+                await DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
+            }
 
             Device.BeginInvokeOnMainThread(() => {
                 act1.IsVisible = false;
@@ -52,7 +59,10 @@ namespace AudioUploader
             var toDeletePerson = (await firebase
               .Child("Audios")
               .OnceAsync<audios>()).Where(a => a.Object.audioLink == Id).FirstOrDefault();
-            await firebase.Child("Audios").Child(toDeletePerson.Key).DeleteAsync();
+            if (toDeletePerson != null)
+            {
+                await firebase.Child("Audios").Child(toDeletePerson.Key).DeleteAsync();
+            }
         }
         public async Task<List<audios>> GetAudios()
         {
@@ -76,11 +86,18 @@ namespace AudioUploader
 
             var l = ((((sender as Label).Parent as Grid).Children[1]) as Label).BindingContext as audios;
 
-            await DeletePerson(l.audioLink);
+            try
+            {
+                await DeletePerson(l.audioLink);
 
-            var d = await GetAudios();
-            gridView2.ItemsSource = d;
-            gridView3.ItemsSource = d;
+                var d = await GetAudios();
+                gridView2.ItemsSource = d;
+                gridView3.ItemsSource = d;
+            }
+            catch (Exception)
+            {
+                await DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
+            }
 
             Device.BeginInvokeOnMainThread(() => {
                 act1.IsVisible = false;
@@ -91,6 +108,10 @@ namespace AudioUploader
         private void GridView2_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             audios obj = e.SelectedItem as audios;
+            if (obj == null)
+            {
+                return;
+            }
             Navigation.PushModalAsync(new playerPage(obj.audioLink, obj.audioName));
         }
         public async Task<string> StoreImages(Stream imageStream, string fileName)
@@ -104,6 +125,7 @@ namespace AudioUploader
             }
             catch (Exception)
             {
+                throw;
             }
 
             return imgurl;
@@ -125,22 +147,33 @@ namespace AudioUploader
             }
 
             var x = fileData.FilePath.Split('.');
-            string fileName = fileData.FileName + "." + x.Last();
+            // A folder of its own for each upload keeps a file of the same name uploaded before as it is.
+            string fileName = Guid.NewGuid() + "/" + fileData.FileName + "." + x.Last();
 
-            await StoreImages(fileData.GetStream(), fileName);
-            var link = await new FirebaseStorage(App.StorageBucket)
-                .Child(fileName)
-                .GetDownloadUrlAsync();
-            var firebase = new FirebaseClient(App.DatabaseUrl);
-            var item = JsonConvert.SerializeObject(new audios() { audioName = fileData.FileName, uploadedby = "Users", audioLink = link });
-            await firebase
-              .Child("Audios")
-              .PostAsync(item);
+            try
+            {
+                using (var stream = fileData.GetStream())
+                {
+                    await StoreImages(stream, fileName);
+                }
+                var link = await new FirebaseStorage(App.StorageBucket)
+                    .Child(fileName)
+                    .GetDownloadUrlAsync();
+                var firebase = new FirebaseClient(App.DatabaseUrl);
+                var item = JsonConvert.SerializeObject(new audios() { audioName = fileData.FileName, uploadedby = "Users", audioLink = link });
+                await firebase
+                  .Child("Audios")
+                  .PostAsync(item);
 
-            var d = await GetAudios();
-            gridView2.ItemsSource = d;
-            gridView3.ItemsSource = d;
-            await DisplayAlert("Done", "Uploaded the audio", "Ok");
+                var d = await GetAudios();
+                gridView2.ItemsSource = d;
+                gridView3.ItemsSource = d;
+                await DisplayAlert("Done", "Uploaded the audio", "Ok");
+            }
+            catch (Exception)
+            {
+                await DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
+            }
             Device.BeginInvokeOnMainThread(() => {
                 act1.IsVisible = false;
                 act1.IsRunning = false;
@@ -184,7 +217,15 @@ namespace AudioUploader
             }
             else
             {
-                var a = await GetAdmin();
+                var a = new List<admin>();
+                try
+                {
+                    a = await GetAdmin();
+                }
+                catch (Exception)
+                {
+                    // No internet connectivity: no admin is found, and the alert below says so.
+                }
                 if (a.Count() > 0)
                 {
                     if (a[0].mailId == ent1.Text && a[0].password == Password.Text)
@@ -213,6 +254,10 @@ namespace AudioUploader
         private void GridView3_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             audios obj = e.SelectedItem as audios;
+            if (obj == null)
+            {
+                return;
+            }
             Navigation.PushModalAsync(new playerPage(obj.audioLink, obj.audioName));
         }
     }

@@ -80,9 +80,6 @@ namespace AudioUploader
                 downloadUrl = url;
                 downloadTitle = name;
                 CrossMediaManager.Current.Play(url);
-                // Handlers are added on each page construction and never removed.
-                CrossMediaManager.Current.PositionChanged += Current_PositionChanged; ;
-                CrossMediaManager.Current.StateChanged += Current_stateChanged;
             }
 
             catch (Exception)
@@ -127,6 +124,10 @@ namespace AudioUploader
             // The spinner shows on appearing and hides on the first state change, which marks
             // playback starting.
             Device.BeginInvokeOnMainThread(() => { act1.IsVisible = true; act1.IsRunning = true; });
+            // The player is one for the whole app: this page follows it while it is shown, and lets go
+            // when it disappears.
+            CrossMediaManager.Current.PositionChanged += Current_PositionChanged; ;
+            CrossMediaManager.Current.StateChanged += Current_stateChanged;
 
         }
 
@@ -163,6 +164,8 @@ namespace AudioUploader
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            CrossMediaManager.Current.PositionChanged -= Current_PositionChanged;
+            CrossMediaManager.Current.StateChanged -= Current_stateChanged;
 
         }
         private void StopClicked(object sender, EventArgs e)

@@ -45,7 +45,7 @@ namespace AudioUploader
                     {
                         name = mailId.Text,
                         mailId = mailId1.Text,
-                        password = mailId2.Text,
+                        password = PasswordHash.Create(mailId2.Text),
                         phone = mailId3.Text,
                         address = mailId4.Text,
 

@@ -30,8 +30,7 @@ namespace AudioUploader
         }
 
         /// <summary>
-        /// async void override, so an exception from GetAudios escapes unhandled and the indicator
-        /// stays visible.
+        /// async void override, so a failed read is caught here: it alerts, and the indicator hides.
         /// </summary>
         protected override async void OnAppearing()
         {
@@ -41,8 +40,15 @@ namespace AudioUploader
                 this.act1.IsVisible = true;
                 this.act1.IsRunning = true;
             });
-            var contents = await GetAudios();
-            gridView2.ItemsSource = contents;
+            try
+            {
+                var contents = await GetAudios();
+                gridView2.ItemsSource = contents;
+            }
+            catch (Exception)
+            {
+                await this.DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
+            }
             Device.BeginInvokeOnMainThread(() =>
             {
                 this.act1.IsVisible = false;
@@ -51,8 +57,8 @@ namespace AudioUploader
         }
 
         /// <summary>
-        /// Always returns an empty string and swallows upload failures; callers fetch the download
-        /// link separately.
+        /// Always returns an empty string; an upload failure goes on to the caller, and callers fetch
+        /// the download link separately.
         /// </summary>
         public async Task<string> StoreImages(Stream imageStream, string fileName)
         {
@@ -63,7 +69,7 @@ namespace AudioUploader
             }
             catch (Exception)
             {
-                 
+                throw;
             }
             return imgurl;
         }
@@ -91,12 +97,13 @@ namespace AudioUploader
                 // The extension is the text after the last dot of the path; with no dot the whole
                 // path becomes the "extension".
                 var type = fileData.FilePath.Split('.');
-                // The object key is the picked file name plus its extension, so a second upload
-                // with the same name uses the same key.
-                var fileName = fileData.FileName+"."+ type.Last();
-                await StoreImages(fileData.GetStream(), fileName);
-                // Runs even when the upload failed, since StoreImages hides errors; a missing
-                // object then throws into the catch below.
+                // The object key is the picked file name plus its extension, in a folder of its own
+                // for each upload, so a file of the same name uploaded before stays as it is.
+                var fileName = Guid.NewGuid() + "/" + fileData.FileName+"."+ type.Last();
+                using (var stream = fileData.GetStream())
+                {
+                    await StoreImages(stream, fileName);
+                }
                 var imgurl = await new FirebaseStorage(App.StorageBucket).Child(fileName).GetDownloadUrlAsync();
 
                 await new FirebaseClient(App.DatabaseUrl).Child("Audios").PostAsync(JsonConvert.SerializeObject(new audios
@@ -118,9 +125,9 @@ namespace AudioUploader
             }
             catch (Exception ex1)
             {
-                // Any failure in picking, uploading or saving ends here and only hides the
-                // indicator; the user sees no alert.
+                // Any failure in picking, uploading or saving ends here: it alerts and hides the indicator.
                 System.Console.WriteLine("Exception choosing file: " + ex1.ToString());
+                await this.DisplayAlert("Important", "Error occured,No internet connectivity ,if you feel its something else,please contact support", "Ok");
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     this.act1.IsVisible = false;
@@ -150,7 +157,11 @@ namespace AudioUploader
         private void GridView2_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             var h = e.SelectedItem as audios;
-            // SelectedItem is null when the selection is cleared, which would throw here.
+            // SelectedItem is null when the selection is cleared: no audio is chosen then.
+            if (h == null)
+            {
+                return;
+            }
             Navigation.PushModalAsync(new playerPage(h.audioLink, h.audioName));
         }
     }

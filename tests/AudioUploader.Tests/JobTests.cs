@@ -92,8 +92,9 @@ namespace AudioUploader.Tests
             var output = Run(SignUp);
             Assert.Matches(@"alert: Success \|.*\n== MainPage\n", output);
             var user = Node("USERS").Single().Value;
-            Assert.Equal(("Ann", "ann@example.com", "secret", "555", "Main St 1"),
-                ((string)user["name"], (string)user["mailId"], (string)user["password"], (string)user["phone"], (string)user["address"]));
+            Assert.Equal(("Ann", "ann@example.com", "555", "Main St 1"),
+                ((string)user["name"], (string)user["mailId"], (string)user["phone"], (string)user["address"]));
+            Assert.DoesNotContain("secret", user.ToJsonString());
         }
 
         [Fact]
@@ -131,13 +132,40 @@ namespace AudioUploader.Tests
         public void UploadStoresTheFileAndItsRecord()
         {
             var wav = Wav("song", 1);
-            var output = Run(SignUp, SignIn, Upload(wav), Do("show"));
+            Directory.CreateDirectory(Path.Combine(data, "other"));
+            var other = Wav("other/song", 2);
+            var output = Run(SignUp, SignIn, Upload(wav), Upload(other), Do("show"));
             Assert.Contains("alert: Done | Uploaded the audio | [Ok]", output);
-            var record = Node("Audios").Single().Value;
-            var stored = Path.Combine(data, "audio-files.example", "song.wav");
-            Assert.Equal(("song", "Ann", new Uri(stored).AbsoluteUri), ((string)record["audioName"], (string)record["uploadedby"], (string)record["audioLink"]));
-            Assert.Equal(File.ReadAllBytes(wav), File.ReadAllBytes(stored));
-            Assert.Contains("list gridView2:\n  1: song | Ann\n", Screen(output, "userPage"));
+            var records = Node("Audios").Select(r => r.Value).ToArray();
+            Assert.Equal(new[] { ("song", "Ann"), ("song", "Ann") }, records.Select(r => ((string)r["audioName"], (string)r["uploadedby"])));
+            Assert.All(records, r => Assert.StartsWith(new Uri(Path.Combine(data, "audio-files.example")).AbsoluteUri + "/", (string)r["audioLink"]));
+            // A second file of the same name leaves the first one as it was uploaded.
+            Assert.Equal(new[] { wav, other }.Select(File.ReadAllBytes), records.Select(r => File.ReadAllBytes(new Uri((string)r["audioLink"]).LocalPath)));
+            Assert.Contains("list gridView2:\n  1: song | Ann\n  2: song | Ann\n", Screen(output, "userPage"));
+        }
+
+        [Fact]
+        public void FailedUploadAlertsAndSavesNothing()
+        {
+            File.WriteAllText(Path.Combine(data, "audio-files.example"), "");
+            var wav = Wav("song", 1);
+            var output = Run(SignUp, SignIn, Upload(wav), Do("back"), AdminSignIn, Upload(wav));
+            Assert.Equal(2, Regex.Matches(output, "alert: Important \\| Error occured").Count);
+            Assert.DoesNotContain("Uploaded the audio", output);
+            Assert.Empty(Node("Audios"));
+        }
+
+        [Fact]
+        public void FailedReadsAlertAndTheAppGoesOn()
+        {
+            var database = Path.Combine(data, "your-project-id.firebaseio.com.json");
+            File.WriteAllText(database, "not json");
+            var output = Run(SignIn, AdminSignIn.Skip(1).ToArray());
+            Assert.Equal(2, Regex.Matches(output, "alert: Alert \\| No admin exists with this id").Count);
+            File.WriteAllText(database, "{\"Audios\": {\"-x\": 5}}");
+            output = Run(SignUp, SignIn, Do("back"), AdminSignIn, Do("show"));
+            Assert.Equal(2, Regex.Matches(output, "alert: Important \\| Error occured").Count);
+            Assert.DoesNotContain("busy", Screen(output, "adminPage"));
         }
 
         [Fact]
