@@ -200,7 +200,7 @@ namespace AudioUploader
             popupLoginView.IsVisible = true;
         }
 
-        private void Button_Clickede(object sender, EventArgs e)
+        private void CancelButton_Clicked(object sender, EventArgs e)
         {
             popupLoginView.IsVisible = false;
         }

@@ -172,17 +172,17 @@ namespace AudioUploader
         {
             CrossMediaManager.Current.Stop();
         }
-        void Btn1_Clicked(object sender, EventArgs e)
+        void StepBackwardClicked(object sender, EventArgs e)
         {
             CrossMediaManager.Current.StepBackward();
         }
 
-        void Btn1_Clicked_1(object sender, EventArgs e)
+        void StepForwardClicked(object sender, EventArgs e)
         {
             CrossMediaManager.Current.StepForward();
         }
 
-        void Btn1_Clicked_2(object sender, EventArgs e)
+        void CloseClicked(object sender, EventArgs e)
         {
             DependencyService.Get<IClose>().killApp();
 

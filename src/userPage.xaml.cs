@@ -21,11 +21,11 @@ namespace AudioUploader
         /// Holds the uploader name written into each new database record; only the name constructor
         /// argument is kept.
         /// </summary>
-        string uupby = "";
+        string uploadedby = "";
         public userPage(string id, string name, string phone)
         {
             InitializeComponent();
-            uupby = name;
+            uploadedby = name;
             
         }
 
@@ -110,7 +110,7 @@ namespace AudioUploader
                 {
 
                     audioName = fileData.FileName,
-                    uploadedby = uupby,
+                    uploadedby = uploadedby,
                     audioLink = imgurl
                 }), true);
                 // Reloads the whole list from the database so the new record appears.
