@@ -77,7 +77,7 @@ namespace AudioUploader
                        {
                            mailId = f.Object.mailId,
                            password = f.Object.password
-                       }).Where(y => y.mailId == mailId.Text && y.password == mailId1.Text).ToList();
+                       }).Where(y => y.mailId == mailId.Text && y.password == password.Text).ToList();
             return get;
         }
 
@@ -94,7 +94,7 @@ namespace AudioUploader
                            address =f.Object.address,
                            name = f.Object.name,
                            phone = f.Object.phone
-                       }).Where(y => y.mailId == mailId.Text && PasswordHash.Matches(y.password, mailId1.Text)).ToList();
+                       }).Where(y => y.mailId == mailId.Text && PasswordHash.Matches(y.password, password.Text)).ToList();
             return get;
         }
 
@@ -108,7 +108,7 @@ namespace AudioUploader
 
             if (isAdmin)
             {
-                if (string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(mailId1.Text))
+                if (string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(password.Text))
                 {
                     await DisplayAlert("", "Please enter all of the fields", "Ok");
                 }
@@ -126,7 +126,7 @@ namespace AudioUploader
 
                     if (items.Count() > 0)
                     {
-                        if (items[0].mailId == mailId.Text && items[0].password == mailId1.Text)
+                        if (items[0].mailId == mailId.Text && items[0].password == password.Text)
                         {
                             await Navigation.PushModalAsync(new adminPage());
                         }
@@ -143,7 +143,7 @@ namespace AudioUploader
             }
             if (isUser)
             {
-                if (string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(mailId1.Text))
+                if (string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(password.Text))
                 {
                     await DisplayAlert("", "Please enter all of the fields", "Ok");
                 }
@@ -161,7 +161,7 @@ namespace AudioUploader
 
                     if (items.Count() > 0)
                     {
-                        if (items[0].mailId == mailId.Text && PasswordHash.Matches(items[0].password, mailId1.Text))
+                        if (items[0].mailId == mailId.Text && PasswordHash.Matches(items[0].password, password.Text))
                         {
                             await Navigation.PushModalAsync(new userPage(items[0].mailId,items[0].name,items[0].phone));
                         }

@@ -19,7 +19,7 @@ namespace AudioUploader
         //Is Email
         public bool isValidEmail()
         {
-            return System.Text.RegularExpressions.Regex.IsMatch(mailId1.Text, @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            return System.Text.RegularExpressions.Regex.IsMatch(mailId.Text, @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         }
         private async void Btn1_Clicked(object sender, EventArgs e)
         {
@@ -28,7 +28,7 @@ namespace AudioUploader
                 act1.IsVisible = true;
                 act1.IsRunning = true;
             });
-            if (string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(mailId1.Text) || string.IsNullOrEmpty(mailId2.Text) || string.IsNullOrEmpty(mailId3.Text) || string.IsNullOrEmpty(mailId4.Text) )
+            if (string.IsNullOrEmpty(name.Text) || string.IsNullOrEmpty(mailId.Text) || string.IsNullOrEmpty(password.Text) || string.IsNullOrEmpty(phone.Text) || string.IsNullOrEmpty(address.Text) )
             {
                 await DisplayAlert("Alert", "Please enter all of the fields", "OK");
             }
@@ -43,11 +43,11 @@ namespace AudioUploader
                     var toLongRunningTaskAsync = new FirebaseClient(App.DatabaseUrl).Child("USERS");
                     var dataToPost = JsonConvert.SerializeObject(new users()
                     {
-                        name = mailId.Text,
-                        mailId = mailId1.Text,
-                        password = PasswordHash.Create(mailId2.Text),
-                        phone = mailId3.Text,
-                        address = mailId4.Text,
+                        name = name.Text,
+                        mailId = mailId.Text,
+                        password = PasswordHash.Create(password.Text),
+                        phone = phone.Text,
+                        address = address.Text,
 
                     });
                     await toLongRunningTaskAsync

@@ -18,9 +18,9 @@ namespace AudioUploader.Tests
 
         public void Dispose() => Directory.Delete(data, true);
 
-        static readonly string[] SignUp = { "tap Sign Up", "type mailId Ann", "type mailId1 ann@example.com", "type mailId2 secret", "type mailId3 555", "type mailId4 Main St 1", "click Sign Up" };
-        static readonly string[] SignIn = { "type mailId ann@example.com", "type mailId1 secret", "click Sign In" };
-        static readonly string[] AdminSignIn = { "call createAdmin", "choose picker1 Admin Login", "type mailId admin12345", "type mailId1 CHANGE_ME", "click Sign In" };
+        static readonly string[] SignUp = { "tap Sign Up", "type name Ann", "type mailId ann@example.com", "type password secret", "type phone 555", "type address Main St 1", "click Sign Up" };
+        static readonly string[] SignIn = { "type mailId ann@example.com", "type password secret", "click Sign In" };
+        static readonly string[] AdminSignIn = { "call createAdmin", "choose picker1 Admin Login", "type mailId admin12345", "type password CHANGE_ME", "click Sign In" };
         static readonly string[] Unlock = { "tap Tap here to login as admin", "type ent1 admin12345", "type Password CHANGE_ME", "click Login" };
 
         string Run(params string[][] commands)
@@ -209,7 +209,7 @@ namespace AudioUploader.Tests
         [Fact]
         public void EmptyFieldsAreRefused()
         {
-            var output = Run(Do("click Sign In", "choose picker1 Admin Login", "click Sign In", "tap Sign Up", "type mailId Ann", "click Sign Up", "back"),
+            var output = Run(Do("click Sign In", "choose picker1 Admin Login", "click Sign In", "tap Sign Up", "type name Ann", "click Sign Up", "back"),
                 AdminSignIn, Do("tap Tap here to login as admin", "type ent1 admin12345", "click Login", "show"));
             Assert.Equal(4, Regex.Matches(output, "Please enter all of the fields").Count);
             Assert.Empty(Node("USERS"));
@@ -228,9 +228,9 @@ namespace AudioUploader.Tests
         [Fact]
         public void WrongPasswordIsRefused()
         {
-            var wrong = Do("type mailId1 wrong", "click Sign In");
+            var wrong = Do("type password wrong", "click Sign In");
             var output = Run(SignUp, SignIn.Take(1).ToArray(), wrong, Do("call createAdmin", "choose picker1 Admin Login", "type mailId admin12345"), wrong,
-                Do("type mailId1 CHANGE_ME", "click Sign In", "tap Tap here to login as admin", "type ent1 admin12345", "type Password wrong", "click Login", "show"));
+                Do("type password CHANGE_ME", "click Sign In", "tap Tap here to login as admin", "type ent1 admin12345", "type Password wrong", "click Login", "show"));
             Assert.Equal(3, Regex.Matches(output, "alert: Alert \\| No admin exists with this id").Count);
             Assert.DoesNotContain("== userPage", output);
             Assert.Contains("list gridView2:", Screen(output, "adminPage"));
