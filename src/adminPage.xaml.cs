@@ -53,15 +53,15 @@ namespace AudioUploader
         }
         int id = 0;
 
-        public async Task DeletePerson(string Id)
+        public async Task DeleteAudio(string audioLink)
         {
             var firebase = new FirebaseClient(App.DatabaseUrl);
-            var toDeletePerson = (await firebase
+            var toDeleteAudio = (await firebase
               .Child("Audios")
-              .OnceAsync<audios>()).Where(a => a.Object.audioLink == Id).FirstOrDefault();
-            if (toDeletePerson != null)
+              .OnceAsync<audios>()).Where(a => a.Object.audioLink == audioLink).FirstOrDefault();
+            if (toDeleteAudio != null)
             {
-                await firebase.Child("Audios").Child(toDeletePerson.Key).DeleteAsync();
+                await firebase.Child("Audios").Child(toDeleteAudio.Key).DeleteAsync();
             }
         }
         public async Task<List<audios>> GetAudios()
@@ -84,11 +84,11 @@ namespace AudioUploader
                 act1.IsRunning = true;
             });
 
-            var l = ((((sender as Label).Parent as Grid).Children[1]) as Label).BindingContext as audios;
+            var audio = ((sender as Label).Parent as Grid).Children[1].BindingContext as audios;
 
             try
             {
-                await DeletePerson(l.audioLink);
+                await DeleteAudio(audio.audioLink);
 
                 var d = await GetAudios();
                 gridView2.ItemsSource = d;
@@ -114,21 +114,20 @@ namespace AudioUploader
             }
             Navigation.PushModalAsync(new playerPage(obj.audioLink, obj.audioName));
         }
-        public async Task<string> StoreImages(Stream imageStream, string fileName)
+        public async Task<string> StoreAudio(Stream audioStream, string fileName)
         {
-            string imgurl = "";
             try
             {
                 await new FirebaseStorage(App.StorageBucket)
                     .Child(fileName)
-                    .PutAsync(imageStream);
+                    .PutAsync(audioStream);
             }
             catch (Exception)
             {
                 throw;
             }
 
-            return imgurl;
+            return "";
         }
         private async void Btn1_Clicked(object sender, EventArgs e)
         {
@@ -154,7 +153,7 @@ namespace AudioUploader
             {
                 using (var stream = fileData.GetStream())
                 {
-                    await StoreImages(stream, fileName);
+                    await StoreAudio(stream, fileName);
                 }
                 var link = await new FirebaseStorage(App.StorageBucket)
                     .Child(fileName)

@@ -60,18 +60,17 @@ namespace AudioUploader
         /// Always returns an empty string; an upload failure goes on to the caller, and callers fetch
         /// the download link separately.
         /// </summary>
-        public async Task<string> StoreImages(Stream imageStream, string fileName)
+        public async Task<string> StoreAudio(Stream audioStream, string fileName)
         {
-            string imgurl = "";
             try
             {
-                await new FirebaseStorage(App.StorageBucket).Child(fileName).PutAsync(imageStream);
+                await new FirebaseStorage(App.StorageBucket).Child(fileName).PutAsync(audioStream);
             }
             catch (Exception)
             {
                 throw;
             }
-            return imgurl;
+            return "";
         }
 
         async void Btn1_Clicked(object sender, EventArgs e)
@@ -102,16 +101,16 @@ namespace AudioUploader
                 var fileName = Guid.NewGuid() + "/" + fileData.FileName+"."+ type.Last();
                 using (var stream = fileData.GetStream())
                 {
-                    await StoreImages(stream, fileName);
+                    await StoreAudio(stream, fileName);
                 }
-                var imgurl = await new FirebaseStorage(App.StorageBucket).Child(fileName).GetDownloadUrlAsync();
+                var link = await new FirebaseStorage(App.StorageBucket).Child(fileName).GetDownloadUrlAsync();
 
                 await new FirebaseClient(App.DatabaseUrl).Child("Audios").PostAsync(JsonConvert.SerializeObject(new audios
                 {
 
                     audioName = fileData.FileName,
                     uploadedby = uploadedby,
-                    audioLink = imgurl
+                    audioLink = link
                 }), true);
                 // Reloads the whole list from the database so the new record appears.
                 var contents = await GetAudios();
