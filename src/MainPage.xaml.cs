@@ -24,8 +24,6 @@ namespace AudioUploader
         {
             var firebase = new FirebaseClient(App.DatabaseUrl);
 
-            Random r = new Random();
-            int randomElementValue = r.Next(1000, 500000);
             var item = new admin()
             {
                 mailId = "admin12345",
@@ -71,21 +69,20 @@ namespace AudioUploader
         {
             var firebase = new FirebaseClient(App.DatabaseUrl);
 
-            var get = (from f in await firebase.Child("ADMINUPLOADER").OnceAsync<admin>()
+            return (from f in await firebase.Child("ADMINUPLOADER").OnceAsync<admin>()
 
                        select new admin
                        {
                            mailId = f.Object.mailId,
                            password = f.Object.password
                        }).Where(y => y.mailId == mailId.Text && y.password == password.Text).ToList();
-            return get;
         }
 
         public async Task<List<users>> GetUser()
         {
             var firebase = new FirebaseClient(App.DatabaseUrl);
 
-            var get = (from f in await firebase.Child("USERS").OnceAsync<users>()
+            return (from f in await firebase.Child("USERS").OnceAsync<users>()
 
                        select new users
                        {
@@ -95,7 +92,6 @@ namespace AudioUploader
                            name = f.Object.name,
                            phone = f.Object.phone
                        }).Where(y => y.mailId == mailId.Text && PasswordHash.Matches(y.password, password.Text)).ToList();
-            return get;
         }
 
         private async void Btn1_Clicked(object sender, EventArgs e)

@@ -67,7 +67,7 @@ namespace AudioUploader
         public async Task<List<audios>> GetAudios()
         {
             var firebase = new FirebaseClient(App.DatabaseUrl);
-            var Audios = (await firebase
+            return (await firebase
               .Child("Audios")
               .OnceAsync<audios>()).Select(item => new audios
               {
@@ -75,7 +75,6 @@ namespace AudioUploader
                   audioName = item.Object.audioName,
                   uploadedby = item.Object.uploadedby
               }).ToList();
-            return Audios;
         }
         private async void OnTapGestureRecognizerTapped(object sender, EventArgs e)
         {
@@ -184,14 +183,13 @@ namespace AudioUploader
         public async Task<List<admin>> GetAdmin()
         {
             var firebase = new FirebaseClient(App.DatabaseUrl);
-            var Audios = (await firebase
+            return (await firebase
               .Child("ADMINUPLOADER")
               .OnceAsync<admin>()).Select(item => new admin
               {
                   mailId = item.Object.mailId,
                   password = item.Object.password
               }).Where(item => item.mailId == ent1.Text && item.password == Password.Text).ToList();
-            return Audios;
         }
 
         private void OnTapGestureRecognizerTappedA(object sender, EventArgs e)

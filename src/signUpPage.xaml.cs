@@ -40,7 +40,6 @@ namespace AudioUploader
             {
                 try
                 {
-                    var toLongRunningTaskAsync = new FirebaseClient(App.DatabaseUrl).Child("USERS");
                     var dataToPost = JsonConvert.SerializeObject(new users()
                     {
                         name = name.Text,
@@ -50,7 +49,7 @@ namespace AudioUploader
                         address = address.Text,
 
                     });
-                    await toLongRunningTaskAsync
+                    await new FirebaseClient(App.DatabaseUrl).Child("USERS")
                    .PostAsync(dataToPost);
 
                     await DisplayAlert("Success", "Done,please login with your mail id and password ", "Ok");
