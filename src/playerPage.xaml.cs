@@ -126,7 +126,7 @@ namespace AudioUploader
             Device.BeginInvokeOnMainThread(() => { act1.IsVisible = true; act1.IsRunning = true; });
             // The player is one for the whole app: this page follows it while it is shown, and lets go
             // when it disappears.
-            CrossMediaManager.Current.PositionChanged += Current_PositionChanged; ;
+            CrossMediaManager.Current.PositionChanged += Current_PositionChanged;
             CrossMediaManager.Current.StateChanged += Current_stateChanged;
 
         }

@@ -62,14 +62,7 @@ namespace AudioUploader
         /// </summary>
         public async Task<string> StoreAudio(Stream audioStream, string fileName)
         {
-            try
-            {
-                await new FirebaseStorage(App.StorageBucket).Child(fileName).PutAsync(audioStream);
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            await new FirebaseStorage(App.StorageBucket).Child(fileName).PutAsync(audioStream);
             return "";
         }
 
